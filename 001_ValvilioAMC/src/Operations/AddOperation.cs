@@ -1,0 +1,10 @@
+namespace Valvilio.AMC.Operations
+{
+    public class AddOperation : Operation
+    {
+        public AddOperation()
+            : base("add")
+        {
+        }
+    }
+}

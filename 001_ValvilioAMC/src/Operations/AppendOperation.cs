@@ -1,0 +1,10 @@
+namespace Valvilio.AMC.Operations
+{
+    public class AppendOperation : Operation
+    {
+        public AppendOperation()
+            : base("append")
+        {
+        }
+    }
+}

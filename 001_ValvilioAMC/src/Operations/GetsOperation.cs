@@ -1,0 +1,10 @@
+namespace Valvilio.AMC.Operations
+{
+    public class GetsOperation : Operation 
+    {
+        public GetsOperation() : base("gets")
+        {
+            IsReadKind = true;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Valvilio.AMC.Operations
+{
+    public class PrependOperation : Operation
+    {
+        public PrependOperation()
+            : base("prepend")
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Valvilio.AMC.Operations
+{
+    public class ReplaceOperation : Operation
+    {
+        public ReplaceOperation()
+            : base("replace")
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Valvilio.AMC.Operations
+{
+    public class SetOperation : Operation
+    {
+        public SetOperation()
+            : base("set")
+        {
+        }
+
+    }
+}
