@@ -253,9 +253,7 @@ namespace Valvilio.AMC
         /// <returns>Result from the Append command</returns>
         public bool EndAppend<T>(IAsyncResult asyncResult)
         {
-            // This ends with string even though BeginAppend started with T. The result types
-            // passed to Begin and End have to agree for FromAsyncResult to work.
-            var response = this.socketWorker.EndSocketOperation<string>(asyncResult);
+            var response = this.socketWorker.EndSocketOperation<T>(asyncResult);
             return OperationResponseDecoder.IsSuccess(response);
         }
 
@@ -283,9 +281,7 @@ namespace Valvilio.AMC
         /// <returns>Result from the Prepend command</returns>
         public bool EndPreAppend<T>(IAsyncResult asyncResult)
         {
-            // This ends with string while BeginPreAppend started with T, so the result type passed
-            // to Begin and End is not the same.
-            var response = this.socketWorker.EndSocketOperation<string>(asyncResult);
+            var response = this.socketWorker.EndSocketOperation<T>(asyncResult);
             return OperationResponseDecoder.IsSuccess(response);
         }
 

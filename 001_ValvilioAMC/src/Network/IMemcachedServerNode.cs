@@ -19,5 +19,7 @@ namespace Valvilio.AMC.Network
         void ReleaseSocket(IClientSocket socket);
 
         void RenewFailedSocket(IClientSocket socket);
+
+        void RenewHealthCheckSocket();
     }
 };

@@ -194,6 +194,15 @@ namespace Valvilio.AMC.Network
         }
 
         /// <summary>
+        /// Replaces the health-check socket after a failed check with a new, fresh one.
+        /// </summary>
+        public void RenewHealthCheckSocket()
+        {
+            this.HealthCheckSocket.Dispose();
+            this.HealthCheckSocket = this.CreateClientSocket();
+        }
+
+        /// <summary>
         /// Create all ClientSockets for this server
         /// </summary>
         private void InitializeSocketQueue()
@@ -215,9 +224,13 @@ namespace Valvilio.AMC.Network
         /// <returns>A <see cref="ClientSocket"/> containing a valid Socket instance</returns>
         private IClientSocket CreateClientSocket()
         {
+            var endPoint = new IPEndPoint(this.ServerAddress, this.PortNumber);
+            var socket = this.protocol == ProtocolType.Udp ? new UdpClientSocket(endPoint, this.socketType, this.protocol) : new ClientSocket(endPoint, this.socketType, this.protocol);
+
             // OwnerID is set to the server's ID so that ServerPool can send the socket back to
             // this node when it is released.
-            return new ClientSocket(new IPEndPoint(this.ServerAddress, this.PortNumber), this.socketType, this.protocol) { OwnerID = this.ServerID };
+            socket.OwnerID = this.ServerID;
+            return socket;
         }
     }
 }

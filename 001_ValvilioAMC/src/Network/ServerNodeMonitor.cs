@@ -94,6 +94,7 @@ namespace Valvilio.AMC.Network
                                 {
                                     Console.WriteLine(e);
                                     node.IsDead = true;
+                                    node.RenewHealthCheckSocket();
                                 }
                                 finally
                                 {

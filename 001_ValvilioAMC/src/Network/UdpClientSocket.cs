@@ -6,6 +6,7 @@ using Wintellect.Threading.AsyncProgModel;
 using System.Collections.Generic;
 using Valvilio.AMC.Operations;
 using System.IO;
+using System.Linq;
 
 namespace Valvilio.AMC.Network
 {
@@ -25,9 +26,9 @@ namespace Valvilio.AMC.Network
 
             if (!Connected)
             {
-                BeginConnect(IpEndPoint, ae.End(), null);
-                yield return 1;
-                EndConnect(ae.DequeueAsyncResult());
+                // A UDP connect only sets the default peer, and Mono's BeginConnect on a UDP socket
+                // never calls its callback.
+                Connect(IpEndPoint);
             }
 
             //It is currently a get operation used.
@@ -53,7 +54,7 @@ namespace Valvilio.AMC.Network
             byte[][] destinationArray = null;
             DecodeServerResponsePackage(serverResponsePackage, received, ref destinationArray);
 
-            if (destinationArray.Length > 1)
+            for (var datagram = 1; datagram < destinationArray.Length; datagram++)
             {
                 BeginReceive(serverResponsePackage, 0, 1400, SocketFlags.None, out error, ae.End(), null);
                 yield return 1;
@@ -61,6 +62,14 @@ namespace Valvilio.AMC.Network
                 received = EndReceive(ae.DequeueAsyncResult());
                 DecodeServerResponsePackage(serverResponsePackage, received, ref destinationArray);
             }
+
+            ae.Result = new OperationResponse<T>
+                            {
+                                ServerResponse = destinationArray.SelectMany(payload => payload).ToArray(),
+                                CacheKey = operation.Key,
+                                CASValue = 0,
+                                OperationName = operation.Name
+                            };
         }
 
         private static byte[] CreateFrameHeader(Int16 requestID, Int16 sequenceNumber, Int16 numberOfDataGrams)

@@ -92,7 +92,11 @@ namespace Valvilio.AMC.Serialization
         public object Deserialize(ushort flag, byte[] data, int index, int length)
         {
             if (flag == RawFlag) //-1 is a sentinel value that means we did not name the flag in the first place
-                return data;
+            {
+                var raw = new byte[length];
+                Buffer.BlockCopy(data, index, raw, 0, length);
+                return raw;
+            }
 
             var typeCode = (TypeCode)flag;
 

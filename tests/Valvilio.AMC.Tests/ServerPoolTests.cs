@@ -1,0 +1,93 @@
+using System;
+using System.Linq;
+using System.Net.Sockets;
+using Valvilio.AMC.Network;
+using Xunit;
+
+namespace Valvilio.AMC.Tests
+{
+    public class ServerPoolTests
+    {
+        [Fact]
+        public void KeysAreShardedOverTheConfiguredServers()
+        {
+            using (new MemcachedServer(21221))
+            using (new MemcachedServer(21222))
+            {
+                var client = new MemcachedClient(MemcachedServer.ReadConfiguration("amc.two-servers.config"));
+                var keys = Enumerable.Range(0, 20).Select(i => "shard." + i).ToList();
+                foreach (var key in keys)
+                {
+                    Assert.True(client.EndSet<string>(client.BeginSet(new CacheItem<string> { CacheKey = key, Value = key }, null, null)));
+                }
+
+                foreach (var key in keys)
+                {
+                    Assert.Equal(key, client.EndGet<string>(client.BeginGet<string>(key, null, null)).Value);
+                }
+
+                Assert.Equal(keys.Count, CountHeldKeys(21221, keys.ToArray()) + CountHeldKeys(21222, keys.ToArray()));
+                Assert.NotEqual(0, CountHeldKeys(21221, keys.ToArray()));
+                Assert.NotEqual(0, CountHeldKeys(21222, keys.ToArray()));
+            }
+        }
+
+        [Fact]
+        public void AquireSocketTimesOutWhenEverySocketIsTaken()
+        {
+            var pool = new ServerPool(MemcachedServer.ReadConfiguration("amc.config"));
+            var timeout = TimeSpan.FromMilliseconds(200);
+            pool.AquireSocket(timeout, "taken");
+            pool.AquireSocket(timeout, "taken");
+
+            Assert.Throws<TimeoutException>(() => pool.AquireSocket(timeout, "taken"));
+        }
+
+        [Fact]
+        public void GetsOverUdpReturnWholeValuesAndTheDefaultForAMissingKey()
+        {
+            var longValue = new string('x', 3000);
+            using (new MemcachedServer(21231, 21232))
+            {
+                ServerPool tcpPool, udpPool;
+                var tcpClient = MemcachedServer.PoolClient(21231, SocketType.Stream, ProtocolType.Tcp, out tcpPool);
+                tcpClient.EndSet<string>(tcpClient.BeginSet(new CacheItem<string> { CacheKey = "udp.short", Value = "short" }, null, null));
+                tcpClient.EndSet<string>(tcpClient.BeginSet(new CacheItem<string> { CacheKey = "udp.long", Value = longValue }, null, null));
+                tcpPool.Dispose();
+
+                var udpClient = MemcachedServer.PoolClient(21232, SocketType.Dgram, ProtocolType.Udp, out udpPool);
+                using (udpPool)
+                {
+                    Assert.Equal("short", udpClient.EndGet<string>(udpClient.BeginGet<string>("udp.short", null, null)).Value);
+                    Assert.Equal(longValue, udpClient.EndGet<string>(udpClient.BeginGet<string>("udp.long", null, null)).Value);
+                    Assert.Null(udpClient.EndGet<string>(udpClient.BeginGet<string>("udp.missing", null, null)).Value);
+                }
+            }
+        }
+
+        [Fact]
+        public void ASetOverUdpIsRefused()
+        {
+            using (new MemcachedServer(21231, 21232))
+            {
+                ServerPool udpPool;
+                var udpClient = MemcachedServer.PoolClient(21232, SocketType.Dgram, ProtocolType.Udp, out udpPool);
+                using (udpPool)
+                {
+                    var result = udpClient.BeginSet(new CacheItem<string> { CacheKey = "udp.set", Value = "value" }, null, null);
+                    Assert.Throws<InvalidOperationException>(() => udpClient.EndSet<string>(result));
+                }
+            }
+        }
+
+        private static int CountHeldKeys(int port, string[] keys)
+        {
+            ServerPool pool;
+            var client = MemcachedServer.PoolClient(port, SocketType.Stream, ProtocolType.Tcp, out pool);
+            using (pool)
+            {
+                return client.EndGetMultiple<string>(client.BeginGetMultiple<string>(keys, null, null)).Count(item => item.Value != null);
+            }
+        }
+    }
+}
