@@ -22,8 +22,7 @@ namespace Valvilio.AMC.Tests
                 var monitor = new ServerNodeMonitor(new List<IMemcachedServerNode> { running, down }, new ServerNodeMonitorConfiguration { CheckInterval = TimeSpan.FromSeconds(1) });
                 monitor.Start();
 
-                Thread.Sleep(500);
-                Assert.False(running.IsDead);
+                Assert.True(SpinWait.SpinUntil(() => !running.IsDead, TimeSpan.FromSeconds(5)));
                 Assert.True(down.IsDead);
 
                 Thread.Sleep(2500);
