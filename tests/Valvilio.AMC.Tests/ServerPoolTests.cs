@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
 using Valvilio.AMC.Network;
@@ -26,9 +27,11 @@ namespace Valvilio.AMC.Tests
                     Assert.Equal(key, client.EndGet<string>(client.BeginGet<string>(key, null, null)).Value);
                 }
 
-                Assert.Equal(keys.Count, CountHeldKeys(21221, keys.ToArray()) + CountHeldKeys(21222, keys.ToArray()));
-                Assert.NotEqual(0, CountHeldKeys(21221, keys.ToArray()));
-                Assert.NotEqual(0, CountHeldKeys(21222, keys.ToArray()));
+                var first = CountHeldKeys(21221, keys);
+                var second = CountHeldKeys(21222, keys);
+                Assert.Equal(keys.Count, first + second);
+                Assert.NotEqual(0, first);
+                Assert.NotEqual(0, second);
             }
         }
 
@@ -80,7 +83,7 @@ namespace Valvilio.AMC.Tests
             }
         }
 
-        private static int CountHeldKeys(int port, string[] keys)
+        private static int CountHeldKeys(int port, List<string> keys)
         {
             ServerPool pool;
             var client = MemcachedServer.PoolClient(port, SocketType.Stream, ProtocolType.Tcp, out pool);
