@@ -54,6 +54,14 @@ namespace Valvilio.AMC.Tests
         }
 
         [Fact]
+        public void AValueOfManyReadsComesBackWhole()
+        {
+            var large = new string('x', 800000);
+            Assert.True(this.Set("large", large));
+            Assert.Equal(large, this.Get<string>("large"));
+        }
+
+        [Fact]
         public void AddStoresOnlyAnAbsentKey()
         {
             Assert.True(this.client.EndAdd<string>(this.client.BeginAdd(Item("add", "first"), null, null)));

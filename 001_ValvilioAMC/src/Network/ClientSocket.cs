@@ -83,9 +83,10 @@ namespace Valvilio.AMC.Network
                 {
                     serverResponse.Write(serverResponseBuffer, 0, received);
 
-                    //Check if we have received one segment that is equal to buffer size
-                    //Or if we actually already received the entire result from the server
-                    if (received == BufferSize && !(serverResponseBuffer[BufferSize - 2] == 13 && serverResponseBuffer[BufferSize - 1] == 10))
+                    //Check if we have not yet received the entire result from the server,
+                    //which ends with CR LF however the reads split it
+                    var response = serverResponse.GetBuffer();
+                    if (!(serverResponse.Length >= 2 && response[serverResponse.Length - 2] == 13 && response[serverResponse.Length - 1] == 10))
                     {
                         this.BeginReceive(serverResponseBuffer, 0, BufferSize, SocketFlags.None, ae.End(), null);
                         yield return 1;
