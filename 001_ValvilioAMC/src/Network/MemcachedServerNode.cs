@@ -180,6 +180,8 @@ namespace Valvilio.AMC.Network
         /// <param name="socket">Instance of the broken socket</param>
         public void RenewFailedSocket(IClientSocket socket)
         {
+            this.FailedCount++;
+
             // The broken socket is removed from allServers so that Dispose does not dispose it a
             // second time, and so the list keeps maxSocketsPerServer entries.
             socket.Dispose();
