@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Valvilio.AMC.PerformanceCounters;
+using PerformanceCounterInstaller = Valvilio.AMC.PerformanceCounters.PerformanceCounterInstaller;
 using Xunit;
 
 namespace Valvilio.AMC.Tests

@@ -9,6 +9,7 @@ using System.Threading;
 using Valvilio.AMC.Configuration;
 using Valvilio.AMC.Network;
 using Valvilio.AMC.PerformanceCounters;
+using PerformanceCounterInstaller = Valvilio.AMC.PerformanceCounters.PerformanceCounterInstaller;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
