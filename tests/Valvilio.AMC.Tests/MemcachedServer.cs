@@ -58,10 +58,10 @@ namespace Valvilio.AMC.Tests
         /// <summary>
         /// A client over a pool of one server, made with the pool's server-list constructor; dispose the pool.
         /// </summary>
-        public static MemcachedClient PoolClient(int port, SocketType socketType, ProtocolType protocol, out ServerPool pool)
+        public static MemcachedClient PoolClient(int port, SocketType socketType, ProtocolType protocol, out ServerPool pool, ServerNodeMonitorConfiguration monitorConfiguration = null)
         {
             var servers = new List<KeyValuePair<IPAddress, int>> { new KeyValuePair<IPAddress, int>(IPAddress.Loopback, port) };
-            pool = new ServerPool(servers, socketType, protocol, 2, new ServerNodeMonitorConfiguration());
+            pool = new ServerPool(servers, socketType, protocol, 2, monitorConfiguration ?? new ServerNodeMonitorConfiguration());
             return new MemcachedClient(new SocketWorker(pool, TimeSpan.FromSeconds(5)));
         }
 

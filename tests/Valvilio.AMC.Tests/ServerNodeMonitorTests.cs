@@ -30,11 +30,10 @@ namespace Valvilio.AMC.Tests
         [Fact]
         public void FailedOperationsLetThePoolsMonitorHoldANodeDeadUntilItsServerAnswers()
         {
-            var servers = new List<KeyValuePair<IPAddress, int>> { new KeyValuePair<IPAddress, int>(IPAddress.Loopback, 21242) };
-            var monitorConfiguration = new ServerNodeMonitorConfiguration { FailedThreshold = 1, CheckInterval = TimeSpan.FromSeconds(1) };
-            using (var pool = new ServerPool(servers, SocketType.Stream, ProtocolType.Tcp, 1, monitorConfiguration))
+            ServerPool pool;
+            var client = MemcachedServer.PoolClient(21242, SocketType.Stream, ProtocolType.Tcp, out pool, new ServerNodeMonitorConfiguration { FailedThreshold = 1, CheckInterval = TimeSpan.FromSeconds(1) });
+            using (pool)
             {
-                var client = new MemcachedClient(new SocketWorker(pool, TimeSpan.FromSeconds(5)));
                 var node = ((List<IMemcachedServerNode>)typeof(ServerPool).GetField("servers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pool))[0];
 
                 for (var attempt = 0; attempt < 2; attempt++)
