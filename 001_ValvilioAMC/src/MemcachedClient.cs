@@ -38,10 +38,8 @@ namespace Valvilio.AMC
         /// </summary>
         /// <param name="configuration">The <see cref="MemcachedClientConfiguration"/> configurationsection.</param>
         public MemcachedClient(MemcachedClientConfiguration configuration)
-            : this(new SocketWorker(new ServerPool(configuration), TimeSpan.FromSeconds(configuration.ConnectionTimeout)))
+            : this(new SocketWorker(new ServerPool(configuration ?? throw new ArgumentNullException("configuration")), TimeSpan.FromSeconds(configuration.ConnectionTimeout)))
         {
-            // This check runs after the chained constructor has already dereferenced
-            // configuration, so a null argument fails there first with NullReferenceException.
             if (configuration == null)
             {
                 throw new ArgumentNullException("configuration");

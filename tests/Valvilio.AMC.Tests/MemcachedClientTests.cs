@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Text;
 using System.Threading;
+using Valvilio.AMC.Operations;
 using Valvilio.AMC.PerformanceCounters;
 using PerformanceCounterInstaller = Valvilio.AMC.PerformanceCounters.PerformanceCounterInstaller;
 using Xunit;
@@ -60,6 +62,12 @@ namespace Valvilio.AMC.Tests
             var large = new string('x', 800000);
             Assert.True(this.Set("large", large));
             Assert.Equal(large, this.Get<string>("large"));
+        }
+
+        [Fact]
+        public void AGetOfAMissingKeyIsNoSuccess()
+        {
+            Assert.False(OperationResponseDecoder.IsSuccess(new OperationResponse<string> { OperationName = "get", ServerResponse = Encoding.ASCII.GetBytes("END\r\n") }));
         }
 
         [Fact]

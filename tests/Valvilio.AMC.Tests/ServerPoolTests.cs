@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Threading.Tasks;
+using Valvilio.AMC.Configuration;
 using Valvilio.AMC.Network;
 using Xunit;
 
@@ -33,6 +37,44 @@ namespace Valvilio.AMC.Tests
                 Assert.NotEqual(0, first);
                 Assert.NotEqual(0, second);
             }
+        }
+
+        [Fact]
+        public void AHostThatDoesNotResolveIsLeftOutOfTheServerList()
+        {
+            var configuration = new MemcachedClientConfiguration();
+            configuration.MemcachedNodes.Add(new MemcachedServerNodeConfiguration { HostName = "nosuchhost.invalid", TcpPortNumber = 21221 });
+            configuration.MemcachedNodes.Add(new MemcachedServerNodeConfiguration { HostName = "127.0.0.1", TcpPortNumber = 21222 });
+
+            Assert.Equal(new[] { new KeyValuePair<IPAddress, int>(IPAddress.Loopback, 21222) }, new MemcachedConfigurationParser(configuration).MemcachedServerList);
+        }
+
+        [Fact]
+        public void SocketsRenewedOnTwoThreadsAtOnceKeepTheNodesSocketList()
+        {
+            var node = new MemcachedServerNode(IPAddress.Loopback, 21243, SocketType.Stream, ProtocolType.Tcp, 2, 0);
+            var renew = new Action(() =>
+            {
+                for (var i = 0; i < 20000; i++)
+                {
+                    node.RenewFailedSocket(node.AquireSocket(TimeSpan.FromSeconds(5)));
+                }
+            });
+
+            Task.WaitAll(Task.Run(renew), Task.Run(renew));
+
+            Assert.Equal(2, ((List<IClientSocket>)typeof(MemcachedServerNode).GetField("allServers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(node)).Distinct().Count());
+            node.Dispose();
+        }
+
+        [Fact]
+        public void DisposingAPoolTwiceEnds()
+        {
+            ServerPool pool;
+            MemcachedServer.PoolClient(21243, SocketType.Stream, ProtocolType.Tcp, out pool);
+            pool.Dispose();
+
+            Assert.True(Task.Run(() => pool.Dispose()).Wait(TimeSpan.FromSeconds(5)));
         }
 
         [Fact]

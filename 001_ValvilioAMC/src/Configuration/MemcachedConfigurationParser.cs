@@ -3,6 +3,7 @@ namespace Valvilio.AMC.Configuration
     using System;
     using System.Collections.Generic;
     using System.Net;
+    using System.Net.Sockets;
 
     /// <summary>
     /// Converts a list containing the MemcachedConfiguration section into values suitable for
@@ -41,8 +42,16 @@ namespace Valvilio.AMC.Configuration
                     if (!IPAddress.TryParse(node.HostName, out ip))
                     {
                         // DNS resolution blocks, and it runs again every time this property is
-                        // read.
-                        var ips = Dns.GetHostAddresses(node.HostName);
+                        // read. A host that does not resolve throws, and counts as no addresses.
+                        IPAddress[] ips;
+                        try
+                        {
+                            ips = Dns.GetHostAddresses(node.HostName);
+                        }
+                        catch (SocketException)
+                        {
+                            ips = new IPAddress[0];
+                        }
 
                         if (ips.Length == 0)
                         {

@@ -64,8 +64,7 @@ namespace Valvilio.AMC.Network
 
             // Assuming that TCP is the only thing used right now
             var array = operation.ToPackageFormat();
-            SocketError error;
-            this.BeginSend(array, SocketFlags.None, out error, ae.End(), null);
+            this.BeginSend(array, SocketFlags.None, ae.End(), null);
 
             yield return 1;
             this.EndSend(ae.DequeueAsyncResult());
@@ -74,7 +73,7 @@ namespace Valvilio.AMC.Network
 
             try
             {
-                this.BeginReceive(serverResponseBuffer, 0, BufferSize, SocketFlags.None, out error, ae.End(), null);
+                this.BeginReceive(serverResponseBuffer, 0, BufferSize, SocketFlags.None, ae.End(), null);
                 yield return 1;
 
                 var received = this.EndReceive(ae.DequeueAsyncResult());

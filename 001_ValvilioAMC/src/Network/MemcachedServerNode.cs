@@ -134,7 +134,12 @@ namespace Valvilio.AMC.Network
         /// </summary>
         public void Dispose()
         {
-            this.allServers.ForEach(cs => cs.Dispose());
+            lock (this.allServers)
+            {
+                this.allServers.ForEach(cs => cs.Dispose());
+            }
+
+            this.HealthCheckSocket.Dispose();
         }
 
         /// <summary>
@@ -185,10 +190,13 @@ namespace Valvilio.AMC.Network
             // The broken socket is removed from allServers so that Dispose does not dispose it a
             // second time, and so the list keeps maxSocketsPerServer entries.
             socket.Dispose();
-            this.allServers.Remove(socket);
-
             IClientSocket newSocket = this.CreateClientSocket();
-            this.allServers.Add(newSocket);
+            lock (this.allServers)
+            {
+                this.allServers.Remove(socket);
+                this.allServers.Add(newSocket);
+            }
+
             // The new socket takes over the semaphore slot the failed one held. The order is
             // enqueue first, then Release, the same as in ReleaseSocket.
             this.SocketPool.Enqueue(newSocket);

@@ -56,7 +56,8 @@ namespace Valvilio.AMC.Network
             var asyncResult = new AsyncResult(callback, state, this);
             new Thread(() =>
                            {
-                               runThread.Join();
+                               if (runThread != null)
+                                   runThread.Join();
                                asyncResult.SetAsCompleted(null, false);
                            }).Start();
 
@@ -103,6 +104,7 @@ namespace Valvilio.AMC.Network
                             }, evt);
 
                     evt.WaitOne();
+                    evt.Close();
 
                     if (quitEvent.WaitOne(1))
                         break;

@@ -108,7 +108,8 @@ namespace Valvilio.AMC.Network
             }
             else
             {
-                performanceCounterStopWatch.Start();
+                // A wait that timed out left the stopwatch running, so it starts again from zero.
+                performanceCounterStopWatch.Restart();
             }
 
             // This can block or throw TimeoutException before any socket is held, and in that case

@@ -38,15 +38,14 @@ namespace Valvilio.AMC.Network
             var header = CreateFrameHeader(1, 0, 1);
 
             var array = new[] { new ArraySegment<Byte>(header), new ArraySegment<Byte>(body) };
-            SocketError error;
-            BeginSend(array, SocketFlags.None, out error, ae.End(), null);
+            BeginSend(array, SocketFlags.None, ae.End(), null);
 
             yield return 1;
             EndSend(ae.DequeueAsyncResult());
 
 
             var serverResponsePackage = new byte[1400];
-            BeginReceive(serverResponsePackage, 0, 1400, SocketFlags.None, out error, ae.End(), null);
+            BeginReceive(serverResponsePackage, 0, 1400, SocketFlags.None, ae.End(), null);
 
             yield return 1;
             var received = EndReceive(ae.DequeueAsyncResult());
@@ -56,7 +55,7 @@ namespace Valvilio.AMC.Network
 
             for (var datagram = 1; datagram < destinationArray.Length; datagram++)
             {
-                BeginReceive(serverResponsePackage, 0, 1400, SocketFlags.None, out error, ae.End(), null);
+                BeginReceive(serverResponsePackage, 0, 1400, SocketFlags.None, ae.End(), null);
                 yield return 1;
 
                 received = EndReceive(ae.DequeueAsyncResult());

@@ -33,6 +33,8 @@ namespace Valvilio.AMC.Operations
             {
                 case "get":
                 case "gets":
+                    if (IsEmpty(response))
+                        return false;
                     EnrichOperationResponse(response);
                     return response.DataLength > 0;
 

@@ -102,6 +102,7 @@ namespace Valvilio.AMC.PerformanceCounters
             IncrementsPerSecond.Dispose();
             IncrementsPerSecond = null;
 
+            DecrementsPerSecond.RemoveInstance();
             DecrementsPerSecond.Dispose();
             DecrementsPerSecond = null;
         }

@@ -22,7 +22,7 @@ namespace Valvilio.AMC.Serialization
             if (objectToSerialize == null)
             {
                 serializeTo.Data = EmptyArray;
-                serializeTo.Flags = RawFlag;
+                serializeTo.Flags = (ushort)TypeCode.Empty;
                 return;
             }
 
