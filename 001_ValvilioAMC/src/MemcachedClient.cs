@@ -40,10 +40,6 @@ namespace Valvilio.AMC
         public MemcachedClient(MemcachedClientConfiguration configuration)
             : this(new SocketWorker(new ServerPool(configuration ?? throw new ArgumentNullException("configuration")), TimeSpan.FromSeconds(configuration.ConnectionTimeout)))
         {
-            if (configuration == null)
-            {
-                throw new ArgumentNullException("configuration");
-            }
         }
 
         /// <summary>
