@@ -19,7 +19,7 @@ namespace Valvilio.AMC.Network
 
         protected override IEnumerator<int> DoWrite<T>(AsyncEnumerator<OperationResponse<T>> ae, Operation operation)
         {
-            if (!operation.Name.Equals("get"))
+            if (!operation.Name.Equals(OperationNames.Get))
             {
                 throw new InvalidOperationException("Only GetOperations are allowed to use UDP sockets");
             }

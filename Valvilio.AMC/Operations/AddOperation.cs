@@ -3,7 +3,7 @@ namespace Valvilio.AMC.Operations
     public class AddOperation : Operation
     {
         public AddOperation()
-            : base("add")
+            : base(OperationNames.Add)
         {
         }
     }

@@ -3,7 +3,7 @@ namespace Valvilio.AMC.Operations
     public class AppendOperation : Operation
     {
         public AppendOperation()
-            : base("append")
+            : base(OperationNames.Append)
         {
         }
     }

@@ -5,7 +5,7 @@ namespace Valvilio.AMC.Operations
     public class CASOperation : Operation
     {
         public CASOperation()
-            : base("cas")
+            : base(OperationNames.CheckAndSet)
         {
         }
 

@@ -2,7 +2,7 @@ namespace Valvilio.AMC.Operations
 {
     public class GetsOperation : Operation 
     {
-        public GetsOperation() : base("gets")
+        public GetsOperation() : base(OperationNames.Gets)
         {
             IsReadKind = true;
         }

@@ -4,7 +4,7 @@ namespace Valvilio.AMC.Operations
 {
     public class IncrementOperation : Operation
     {
-        public IncrementOperation() : base("incr")
+        public IncrementOperation() : base(OperationNames.Increment)
         {
             this.IsOneLine = true;
         }

@@ -31,31 +31,31 @@ namespace Valvilio.AMC.Operations
         {
             switch (response.OperationName)
             {
-                case "get":
-                case "gets":
+                case OperationNames.Get:
+                case OperationNames.Gets:
                     if (IsEmpty(response))
                         return false;
                     EnrichOperationResponse(response);
                     return response.DataLength > 0;
 
                 //Write Operations
-                case "cas":
-                case "add":
-                case "replace":
-                case "append":
-                case "prepend":
-                case "set":
+                case OperationNames.CheckAndSet:
+                case OperationNames.Add:
+                case OperationNames.Replace:
+                case OperationNames.Append:
+                case OperationNames.Prepend:
+                case OperationNames.Set:
                     var writeStatus = DecodeStringResponse(response);
                     return writeStatus.Equals("STORED\r\n", StringComparison.Ordinal);
-                case "delete":
+                case OperationNames.Delete:
                     var deleteStatus = DecodeStringResponse(response);
                     return deleteStatus.Equals("DELETED\r\n", StringComparison.Ordinal);
-                case "flush_all":
+                case OperationNames.FlushAll:
                     var flushStatus = DecodeStringResponse(response);
                     return flushStatus.Equals("OK\r\n", StringComparison.Ordinal);
 
                 //Utility Operations
-                case "stats":
+                case OperationNames.Stats:
                     var stats = DecodeStringResponse(response);
                     return stats.StartsWith("STAT", StringComparison.Ordinal);
 
@@ -79,7 +79,7 @@ namespace Valvilio.AMC.Operations
 
         private static T Decode<T>(OperationResponse<T> serverResponse)
         {
-            if (serverResponse.OperationName == "incr" || serverResponse.OperationName == "decr")
+            if (serverResponse.OperationName == OperationNames.Increment || serverResponse.OperationName == OperationNames.Decrement)
                 throw new InvalidOperationException("Cannot use Decode<T> with simple commands, use DecodeUlongResponse instead");
 
             EnrichOperationResponse(serverResponse);
@@ -89,8 +89,8 @@ namespace Valvilio.AMC.Operations
 
         private static void EnrichOperationResponse(OperationResponse response)
         {
-            if (response.OperationName == "incr" ||
-                response.OperationName == "decr")
+            if (response.OperationName == OperationNames.Increment ||
+                response.OperationName == OperationNames.Decrement)
                 return;
 
             // already been enriched;

@@ -3,7 +3,7 @@ namespace Valvilio.AMC.Operations
     public class PrependOperation : Operation
     {
         public PrependOperation()
-            : base("prepend")
+            : base(OperationNames.Prepend)
         {
         }
     }

@@ -3,7 +3,7 @@ namespace Valvilio.AMC.Operations
     public class ReplaceOperation : Operation
     {
         public ReplaceOperation()
-            : base("replace")
+            : base(OperationNames.Replace)
         {
         }
     }

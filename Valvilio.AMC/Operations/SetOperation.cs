@@ -3,7 +3,7 @@ namespace Valvilio.AMC.Operations
     public class SetOperation : Operation
     {
         public SetOperation()
-            : base("set")
+            : base(OperationNames.Set)
         {
         }
 
