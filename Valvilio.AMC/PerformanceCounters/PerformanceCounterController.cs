@@ -11,7 +11,7 @@ namespace Valvilio.AMC.PerformanceCounters
 
         public PerformanceCounterController(string instanceName)
         {
-            if (!PerformanceCounterCategory.Exists("Valvilio Async Memcached Client"))
+            if (!PerformanceCounterCategory.Exists(PerformanceCounterInstaller.PerformanceCounterCategoryName))
             {
                 throw new InvalidOperationException("Performance counters have not been installed yet");
             }
@@ -111,7 +111,7 @@ namespace Valvilio.AMC.PerformanceCounters
         #region Private Methods
         private static PerformanceCounter CreateCounter(string name, string instanceName)
         {
-            var counter = new PerformanceCounter { CategoryName = "Valvilio Async Memcached Client", CounterName = name, MachineName = ".", ReadOnly = false };
+            var counter = new PerformanceCounter { CategoryName = PerformanceCounterInstaller.PerformanceCounterCategoryName, CounterName = name, MachineName = ".", ReadOnly = false };
             counter.RawValue = 0;
             return counter;
         }

@@ -41,20 +41,20 @@ namespace Valvilio.AMC.PerformanceCounters
 
             counterCreationData.AddRange(new[]
             {
-                Create("# of Add operations per second", string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
-                Create("# of Append operations per second", string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
-                Create("# of Decrement operations per second", string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
-                Create("# of Delete operations per second", string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
-                Create("# of errors per second", string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
-                Create("# of Get operations per second", string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
-                Create("# of Increment operations per second", string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
-                Create("# of Prepend operations per second", string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
-                Create("# of Replace operations per second", string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
-                Create("# of Set operations per second", string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
-                Create("# of CAS operations per second", string.Empty, PerformanceCounterType.RateOfCountsPerSecond32), 
-                Create("The average wait time in seconds for a free socket", string.Empty, PerformanceCounterType.AverageTimer32),
-                Create("The average wait time in seconds for a free socket Base", string.Empty, PerformanceCounterType.AverageBase),
-                Create("Total # of cache operations per second", string.Empty,PerformanceCounterType.RateOfCountsPerSecond32)
+                Create(PerformanceCounterNames.AddsPerSecond, string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
+                Create(PerformanceCounterNames.AppendsPerSecond, string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
+                Create(PerformanceCounterNames.DecrementsPerSecond, string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
+                Create(PerformanceCounterNames.DeletesPerSecond, string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
+                Create(PerformanceCounterNames.ErrorsPerSecond, string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
+                Create(PerformanceCounterNames.GetsPerSecond, string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
+                Create(PerformanceCounterNames.IncrementsPerSecond, string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
+                Create(PerformanceCounterNames.PrependsPerSecond, string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
+                Create(PerformanceCounterNames.ReplacesPerSecond, string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
+                Create(PerformanceCounterNames.SetsPerSecond, string.Empty, PerformanceCounterType.RateOfCountsPerSecond32),
+                Create(PerformanceCounterNames.CASPerSecond, string.Empty, PerformanceCounterType.RateOfCountsPerSecond32), 
+                Create(PerformanceCounterNames.AverageSocketWaitTime, string.Empty, PerformanceCounterType.AverageTimer32),
+                Create(PerformanceCounterNames.AverageSocketWaitTimeBase, string.Empty, PerformanceCounterType.AverageBase),
+                Create(PerformanceCounterNames.TotalCacheOperationsPerSecond, string.Empty,PerformanceCounterType.RateOfCountsPerSecond32)
             });
 
             PerformanceCounterCategory.Create(PerformanceCounterCategoryName,
