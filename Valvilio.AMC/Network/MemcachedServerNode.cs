@@ -32,7 +32,7 @@ namespace Valvilio.AMC.Network
         /// <summary>
         /// Contains all sockets belonging to this client
         /// </summary>
-        private List<IClientSocket> allServers;
+        private List<IClientSocket> allSockets;
 
         /// <summary>
         /// Initializes a new instance of the MemcachedServerNode class.
@@ -134,9 +134,9 @@ namespace Valvilio.AMC.Network
         /// </summary>
         public void Dispose()
         {
-            lock (this.allServers)
+            lock (this.allSockets)
             {
-                this.allServers.ForEach(cs => cs.Dispose());
+                this.allSockets.ForEach(cs => cs.Dispose());
             }
 
             this.HealthCheckSocket.Dispose();
@@ -187,14 +187,14 @@ namespace Valvilio.AMC.Network
         {
             this.FailedCount++;
 
-            // The broken socket is removed from allServers so that Dispose does not dispose it a
+            // The broken socket is removed from allSockets so that Dispose does not dispose it a
             // second time, and so the list keeps maxSocketsPerServer entries.
             socket.Dispose();
             IClientSocket newSocket = this.CreateClientSocket();
-            lock (this.allServers)
+            lock (this.allSockets)
             {
-                this.allServers.Remove(socket);
-                this.allServers.Add(newSocket);
+                this.allSockets.Remove(socket);
+                this.allSockets.Add(newSocket);
             }
 
             // The new socket takes over the semaphore slot the failed one held. The order is
@@ -217,15 +217,15 @@ namespace Valvilio.AMC.Network
         /// </summary>
         private void InitializeSocketQueue()
         {
-            this.allServers = new List<IClientSocket>();
+            this.allSockets = new List<IClientSocket>();
             // A maxSocketsPerServer of zero creates no sockets and a semaphore of zero, so every
             // acquire waits until it times out.
             for (int socketCount = 0; socketCount < this.maxSocketsPerServer; socketCount++)
             {
-                this.allServers.Add(this.CreateClientSocket());
+                this.allSockets.Add(this.CreateClientSocket());
             }
 
-            this.SocketPool = new SocketQueue(this.allServers);
+            this.SocketPool = new SocketQueue(this.allSockets);
         }
 
         /// <summary>

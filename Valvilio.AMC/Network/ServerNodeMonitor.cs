@@ -13,7 +13,7 @@ namespace Valvilio.AMC.Network
     {
         private readonly List<IMemcachedServerNode> servers;
 
-        private readonly int failedCountThresHold;
+        private readonly int failedCountThreshold;
         private readonly int serverNodeHealthCheckIntervalInSeconds;
         private readonly ManualResetEvent quitEvent = new ManualResetEvent(false);
         private Thread runThread;
@@ -22,7 +22,7 @@ namespace Valvilio.AMC.Network
         {
             this.servers = servers;
 
-            this.failedCountThresHold = configuration.FailedThreshold;
+            this.failedCountThreshold = configuration.FailedThreshold;
             this.serverNodeHealthCheckIntervalInSeconds = (int)configuration.CheckInterval.TotalSeconds;
         }
 
@@ -73,7 +73,7 @@ namespace Valvilio.AMC.Network
         {
             do
             {
-                var serverNodeWithErrors = servers.Where(s => s.FailedCount > failedCountThresHold || s.IsDead).ToList();
+                var serverNodeWithErrors = servers.Where(s => s.FailedCount > failedCountThreshold || s.IsDead).ToList();
 
                 foreach (var serverNodeWithError in serverNodeWithErrors)
                 {

@@ -166,8 +166,8 @@ namespace Valvilio.AMC.Network
                 int port = targetServer.Value;
                 // Each node opens maxSocketsPerServer sockets plus one health-check socket when it
                 // is constructed.
-                MemcachedServerNode mcsrvcon = new MemcachedServerNode(ipAddress, port, this.socketType, this.protocol, this.maxSocketsPerServer, serverID);
-                this.servers.Add(mcsrvcon);
+                MemcachedServerNode serverNode = new MemcachedServerNode(ipAddress, port, this.socketType, this.protocol, this.maxSocketsPerServer, serverID);
+                this.servers.Add(serverNode);
                 serverID++;
             }
 

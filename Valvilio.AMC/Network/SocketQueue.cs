@@ -8,12 +8,12 @@ namespace Valvilio.AMC.Network
         private Pointer<IClientSocket> head;
         private Pointer<IClientSocket> tail;
 
-        public SocketQueue(IEnumerable<IClientSocket> initalPool)
+        public SocketQueue(IEnumerable<IClientSocket> initialPool)
         {
             var n = new Node<IClientSocket>();
             this.head.Ptr = this.tail.Ptr = n;
 
-            foreach (var clientSocket in initalPool)
+            foreach (var clientSocket in initialPool)
             {
                 //will enqueue client on tail
                 Enqueue(clientSocket);

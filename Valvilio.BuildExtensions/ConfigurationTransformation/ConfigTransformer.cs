@@ -80,9 +80,9 @@ namespace Valvilio.BuildExtensions.ConfigurationTransformation
         }
 
         //Replaces all Matches of key if there are any.
-        private string ReplaceMatches(string baseAppSettings, string keyName, string value)
+        private string ReplaceMatches(string configuration, string keyName, string value)
         {
-            return KeyReader.KeyRegex.Replace(baseAppSettings, delegate(Match match)
+            return KeyReader.KeyRegex.Replace(configuration, delegate(Match match)
                                        {
                                            Group keyGroup = match.Groups["Key"];
                                            // Only matches for this key are replaced; other

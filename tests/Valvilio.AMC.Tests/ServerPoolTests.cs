@@ -63,7 +63,7 @@ namespace Valvilio.AMC.Tests
 
             Task.WaitAll(Task.Run(renew), Task.Run(renew));
 
-            Assert.Equal(2, ((List<IClientSocket>)typeof(MemcachedServerNode).GetField("allServers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(node)).Distinct().Count());
+            Assert.Equal(2, ((List<IClientSocket>)typeof(MemcachedServerNode).GetField("allSockets", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(node)).Distinct().Count());
             node.Dispose();
         }
 
