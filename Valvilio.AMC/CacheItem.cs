@@ -11,7 +11,7 @@ namespace Valvilio.AMC
         public T Value { get; set; }
         object ICacheItem.Value
         {
-            get { return (T)this.Value; }
+            get { return this.Value; }
             set { this.Value = (T)value; }
         }
 

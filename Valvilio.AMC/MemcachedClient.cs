@@ -177,8 +177,7 @@ namespace Valvilio.AMC
 
             // The CAS value is copied onto the result so that it can be passed to BeginCheckAndSet
             // later.
-            CacheItem<T> result = new CacheItem<T> { CacheKey = response.CacheKey, CASValue = response.CASValue, Value = OperationResponseDecoder.DecodeResponse<T>(response) };
-            return result;
+            return new CacheItem<T> { CacheKey = response.CacheKey, CASValue = response.CASValue, Value = OperationResponseDecoder.DecodeResponse<T>(response) };
         }
 
         /// <summary>
@@ -210,9 +209,7 @@ namespace Valvilio.AMC
 
             T result = OperationResponseDecoder.DecodeResponse<T>(response);
 
-            var cacheItem = new CacheItem<T> { Value = result, CacheKey = response.CacheKey, CASValue = response.CASValue };
-
-            return cacheItem;
+            return new CacheItem<T> { Value = result, CacheKey = response.CacheKey, CASValue = response.CASValue };
         }
 
         /// <summary>

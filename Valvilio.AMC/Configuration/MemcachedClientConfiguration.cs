@@ -9,8 +9,7 @@ namespace Valvilio.AMC.Configuration
         {
             get
             {
-                var result = (MemcachedNodeCollection)this["servernodes"];
-                return result;
+                return (MemcachedNodeCollection)this["servernodes"];
             }
         }
 
@@ -19,8 +18,7 @@ namespace Valvilio.AMC.Configuration
         {
             get
             {
-                var result = (ServerNodeMonitorConfiguration)this["monitorconfiguration"];
-                return result;
+                return (ServerNodeMonitorConfiguration)this["monitorconfiguration"];
             }
         }
 

@@ -26,8 +26,7 @@ namespace Valvilio.AMC.Network
 
         public OperationResponse<T> EndWrite<T>(IAsyncResult result)
         {
-            var enumerator = AsyncEnumerator<OperationResponse<T>>.FromAsyncResult(result);
-            return enumerator.EndExecute(result);
+            return AsyncEnumerator<OperationResponse<T>>.FromAsyncResult(result).EndExecute(result);
         }
 
 

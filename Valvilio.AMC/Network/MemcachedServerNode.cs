@@ -158,8 +158,7 @@ namespace Valvilio.AMC.Network
             IClientSocket serverSocket;
             // Once the semaphore is entered, a socket should be queued, because release always
             // enqueues before it releases.
-            bool success = this.SocketPool.Dequeue(out serverSocket);
-            if (!success)
+            if (!this.SocketPool.Dequeue(out serverSocket))
             {
                 throw new InvalidOperationException("This should not happen, we have entered the semaphore, but too few sockets was available");
             }

@@ -42,8 +42,7 @@ namespace Valvilio.AMC.Network
                 delegate(IAsyncResult ar)
                     {
                         EndStop(ar);
-                        var tmpEvt = (ManualResetEvent) ar.AsyncState;
-                        tmpEvt.Set();
+                        ((ManualResetEvent)ar.AsyncState).Set();
                     }, evt);
 
             evt.WaitOne();

@@ -33,8 +33,7 @@ namespace Valvilio.AMC.Network
 
             //It is currently a get operation used.
             //We need to build the package
-            var envelope = operation.ToString();
-            var body = Encoding.ASCII.GetBytes(envelope);
+            var body = Encoding.ASCII.GetBytes(operation.ToString());
             var header = CreateFrameHeader(1, 0, 1);
 
             var array = new[] { new ArraySegment<Byte>(header), new ArraySegment<Byte>(body) };

@@ -45,19 +45,15 @@ namespace Valvilio.AMC.Operations
                 case OperationNames.Append:
                 case OperationNames.Prepend:
                 case OperationNames.Set:
-                    var writeStatus = DecodeStringResponse(response);
-                    return writeStatus.Equals("STORED\r\n", StringComparison.Ordinal);
+                    return DecodeStringResponse(response).Equals("STORED\r\n", StringComparison.Ordinal);
                 case OperationNames.Delete:
-                    var deleteStatus = DecodeStringResponse(response);
-                    return deleteStatus.Equals("DELETED\r\n", StringComparison.Ordinal);
+                    return DecodeStringResponse(response).Equals("DELETED\r\n", StringComparison.Ordinal);
                 case OperationNames.FlushAll:
-                    var flushStatus = DecodeStringResponse(response);
-                    return flushStatus.Equals("OK\r\n", StringComparison.Ordinal);
+                    return DecodeStringResponse(response).Equals("OK\r\n", StringComparison.Ordinal);
 
                 //Utility Operations
                 case OperationNames.Stats:
-                    var stats = DecodeStringResponse(response);
-                    return stats.StartsWith("STAT", StringComparison.Ordinal);
+                    return DecodeStringResponse(response).StartsWith("STAT", StringComparison.Ordinal);
 
                 default:
                     throw new InvalidOperationException(string.Format("Unknown command: {0} found", response.OperationName));
@@ -69,7 +65,7 @@ namespace Valvilio.AMC.Operations
             ulong result;
             var response = Encoding.UTF8.GetString(serverResponse.ServerResponse, 0, serverResponse.ServerResponse.Length - 2);
 
-            return ulong.TryParse(response, out result) ? result : (ushort)0;
+            return ulong.TryParse(response, out result) ? result : 0;
         }
 
         private static string DecodeStringResponse(OperationResponse response)

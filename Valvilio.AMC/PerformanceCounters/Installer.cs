@@ -12,8 +12,7 @@ namespace Valvilio.AMC.PerformanceCounters
 
         public override void Install(System.Collections.IDictionary stateSaver)
         {
-            var installer = new PerformanceCounterInstaller();
-            installer.Install();
+            new PerformanceCounterInstaller().Install();
             base.Install(stateSaver);
         }
 

@@ -19,14 +19,12 @@ namespace Valvilio.AMC.PerformanceCounters
 
         private static CounterCreationData Create(string name, string description, PerformanceCounterType counterType)
         {
-            var counter = new CounterCreationData
-                              {
-                                  CounterHelp = description,
-                                  CounterName = name,
-                                  CounterType = counterType
-                              };
-
-            return counter;
+            return new CounterCreationData
+                       {
+                           CounterHelp = description,
+                           CounterName = name,
+                           CounterType = counterType
+                       };
         }
 
         private static void DeleteExisting()

@@ -64,8 +64,7 @@ namespace Valvilio.BuildExtensions.ConfigurationTransformation
         /// <returns>ConfigSettings that were loaded from the file</returns>
         public static ConfigSettings LoadFromFile(string fileName)
         {
-            var fileNames = new List<string>();
-            return RecursiveLoad(fileName, fileNames);
+            return RecursiveLoad(fileName, new List<string>());
         }
 
         /// <summary>
