@@ -68,7 +68,7 @@ namespace Valvilio.AMC.Network
                 throw new InvalidOperationException(String.Format("Could not find server node in server tree with key:{0}", serverKey));
             }
 
-            return this.serverKeys[serverKey];
+            return serverNode;
         }
         #endregion
 
